@@ -1,0 +1,457 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Security.Cryptography;
+using System.Collections.Generic;
+using System.Timers;
+
+namespace WsSharpServer
+{
+    public class WebSockServer : IDisposable
+    {
+        public string       ipAddress   { get; private set; }
+        public int          ipPort      { get; private set; }
+        public bool         isAlive     { get; private set; }
+
+        public delegate void HostConnectedHandler(object sender, ConnectEventArgs args);
+        public delegate void HostDisconnectedHandler(object sender, ConnectEventArgs args);
+        public delegate void ExceptionHandler(object sender, Exception args);
+        public delegate void ReceiveDataHandler(object sender, WebSockEventArgs args); 
+
+        public event HostConnectedHandler    OnHostConnected;
+        public event HostDisconnectedHandler OnHostDisconnected;
+        public event ExceptionHandler        OnException;
+        public event ReceiveDataHandler      OnReceiveData;
+
+        private TcpListener server;
+        private System.Timers.Timer pingTimer; // PING/PONG TIMER
+
+        private bool    SendPing = false;
+        private const int WS_STATUS_TIMEOUT = 3000;
+
+        public const  int WS_OPCODE_CONTINUATION = 0x0;
+        public const  int WS_OPCODE_TEXT         = 0x1;
+        public const  int WS_OPCODE_BINARY       = 0x2;
+        public const  int WS_OPCODE_CLOSE        = 0x8;
+        public const  int WS_OPCODE_PING         = 0x9;
+        public const  int WS_OPCODE_PONG         = 0xA;
+
+        private const  int WS_FIN    = 0x80;
+        private const  int WS_MASK   = 0x80;
+
+        private const  int WS_PAYLOAD_LENGTH_16  = 0x7E;
+        private const  int WS_PAYLOAD_LENGTH_63  = 0x7F;
+
+        NetworkStream stream;
+
+        private List<Thread> thList = new List<Thread>();
+
+        public WebSockServer(string address, int port)
+        {
+            ipAddress   = address;
+            ipPort      = port;
+
+            // Init server
+            server = new TcpListener( IPAddress.Parse(ipAddress), port );
+
+            // Init Timer
+            pingTimer           = new System.Timers.Timer();
+            pingTimer.Elapsed   += new ElapsedEventHandler( OnTimedEvent );
+            pingTimer.Interval  = 2000;
+        }
+
+        // IDisposable implementation
+        public void Dispose()
+        {
+            if (server != null)
+            {
+                server.Stop();
+            }
+            server = null;
+            pingTimer.Dispose();
+        }
+
+        public void Start()
+        {   
+            isAlive = true;
+            // Start Listeneing
+            server.Start();
+            
+            // Start Client thread
+            Thread th = new Thread(ClientTh);
+            th.Start();
+
+            thList.Add( th );
+
+            // Start ping timer
+            pingTimer.Enabled = true;
+        }
+        public void Stop()
+        {
+            pingTimer.Enabled   = false;
+            isAlive             = false;
+        }
+
+        public void SendData(byte[] dataToSend)
+        {
+            if (dataToSend != null && dataToSend.Length > 0)
+            {
+                stream.Write(dataToSend, 0, dataToSend.Length);
+            }
+        }
+
+        // Build WebSocket Message
+        public byte[] BuildResponse(byte[] bData, bool bMask)
+        {
+            byte[] response;
+            byte[] mask = new byte[4];
+            byte FIN    = 0x82;
+            byte PayLen;
+            if (bMask == true)
+            {
+                response = new byte[bData.Length + 1 + 1 + 4];
+                RandomNumberGenerator randomeSeed = RandomNumberGenerator.Create();
+                randomeSeed.GetBytes(mask);
+                PayLen = (byte)(WS_MASK | bData.Length);
+                int index = 0;
+
+                response[index++] = FIN;
+                response[index++] = PayLen;
+                for (int m = 0; m < 4; m++)
+                {
+                    response[index++] = mask[m];
+                }
+                for (int j = 0; j < bData.Length; j++)
+                {
+                    response[index++] = (byte)(bData[j] ^ mask[j % 4]);
+                }
+            }
+            else
+            {
+                response = new byte[bData.Length + 1 + 1];
+                PayLen = (byte)(bData.Length);
+                int index = 0;
+
+                response[index++] = FIN;
+                response[index++] = PayLen;
+                for (int j = 0; j < bData.Length; j++)
+                {
+                    response[index++] = bData[j];
+                }
+            }
+
+            return response;
+        }
+        public byte[] BuildResponse(string sData, bool bMask)
+        {
+            byte[] response;
+            byte[] mask = new byte[4];
+            byte[] bData;
+            bData = Encoding.UTF8.GetBytes(sData);
+            byte FIN = 0x81;
+            byte PayLen;
+            if (bMask == true)
+            {
+                response = new byte[bData.Length + 1 + 1 + 4];
+                RandomNumberGenerator randomeSeed = RandomNumberGenerator.Create();
+                randomeSeed.GetBytes(mask);
+                PayLen = (byte)(WS_MASK | bData.Length);
+                int index = 0;
+
+                response[index++] = FIN;
+                response[index++] = PayLen;
+                for (int m = 0; m < 4; m++)
+                {
+                    response[index++] = mask[m];
+                }
+                for (int j = 0; j < bData.Length; j++)
+                {
+                    response[index++] = (byte)(bData[j] ^ mask[j % 4]);
+                }
+            }
+            else
+            {
+                response = new byte[bData.Length + 1 + 1];
+                PayLen = (byte)(bData.Length);
+                int index = 0;
+
+                response[index++] = FIN;
+                response[index++] = PayLen;
+                for (int j = 0; j < bData.Length; j++)
+                {
+                    response[index++] = bData[j];
+                }
+            }
+
+            return response;
+        }
+
+        public byte[] BuildPing()
+        {
+            byte[] response = new byte[2];
+            byte PayLen     = 0x00;
+            byte OPCODE     = 0x89;
+            int index = 0;
+
+            response[index++] = OPCODE;
+            response[index++] = PayLen;
+
+            return response;
+        }
+        public byte[] BuildPong()
+        {
+            byte[] response = new byte[2];
+            byte PayLen     = 0x00;
+            byte OPCODE     = 0x8A;
+            int index = 0;
+
+            response[index++] = OPCODE;
+            response[index++] = PayLen;
+
+            return response;
+        }
+
+        private void OnTimedEvent(Object source, ElapsedEventArgs e)
+        {
+            if (!SendPing) 
+            {
+                SendPing = true;
+            }
+        }
+
+        //// Client Thread ////
+        private void ClientTh()
+        {
+            TcpClient client    = server.AcceptTcpClient();
+            stream              = client.GetStream();
+
+            while (true)
+            {   
+                if (stream.DataAvailable)
+                {
+                    // Read data
+                    byte[] bytes = new byte[client.Available];
+                    stream.Read(bytes, 0, bytes.Length);
+                    string s = Encoding.UTF8.GetString(bytes);
+                    
+                    // Is Handshake?
+                    if (new Regex("^GET").IsMatch(s))
+                    {
+                        byte[] response = Encoding.UTF8.GetBytes(
+                            "HTTP/1.1 101 Switching Protocols"           + Environment.NewLine
+                            + "Connection: Upgrade"                      + Environment.NewLine
+                            + "Upgrade: websocket"                       + Environment.NewLine
+                            + "Sec-WebSocket-Accept: " 
+                            + Convert.ToBase64String(
+                                    SHA1.Create().ComputeHash(
+                                        Encoding.UTF8.GetBytes(
+                                            new Regex("Sec-WebSocket-Key: (.*)")
+                                            .Match(s).Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
+                                            )
+                                        )
+                                    )                                    + Environment.NewLine + Environment.NewLine);
+
+                        stream.Write(response, 0, response.Length);
+
+                        // Call On Host Connected
+                        if (OnHostConnected != null)
+                        {
+                            OnHostConnected(this, new ConnectEventArgs((client.Client.RemoteEndPoint as IPEndPoint)));
+                        }
+                    } 
+                    else // Received Message
+                    {
+                        string message = null;
+                        byte type = this.DecodeType(bytes);
+
+                        // Read Data
+                        switch (type)
+                        {
+                            case WS_OPCODE_TEXT     :
+                                message = DecodeMessage(bytes);
+                                if (message != null)
+                                {
+                                    if (OnReceiveData != null)
+                                    {
+                                        OnReceiveData(this, new WebSockEventArgs(type, message));
+                                    }    
+                                }
+                                else
+                                {   // Report Exception
+                                    if (OnException != null)
+                                    {
+                                        OnException(this, new Exception("Invalid Data"));
+                                    }  
+                                }
+                                break;
+                            case WS_OPCODE_BINARY   :
+                                if (OnException != null)
+                                {   // Report Exception
+                                    OnException(this, new NotImplementedException("Binary Data not implemented yet"));
+                                }
+                                break;
+                            case WS_OPCODE_CLOSE    :
+                                ConnectEventArgs evt = new ConnectEventArgs((client.Client.RemoteEndPoint as IPEndPoint));
+
+                                // call disconnect
+                                if (OnHostDisconnected != null)
+                                {
+                                    OnHostDisconnected(this, evt);
+                                }
+
+                                // close connection
+                                client.Close();
+
+                                // stop timers and threads
+                                this.Stop();
+
+                                // end this thread
+                                return;
+
+                            case WS_OPCODE_PING     :
+                                if (OnReceiveData != null)
+                                {
+                                    OnReceiveData(this, new WebSockEventArgs(type, ""));
+                                }
+                                break;
+                            case WS_OPCODE_PONG     :
+                                if (OnReceiveData != null)
+                                {
+                                    OnReceiveData(this, new WebSockEventArgs(type, ""));
+                                }
+                                break;
+                            default                 :
+                                System.Console.WriteLine("Received Unknown data");
+                                break;
+                        }
+                    }
+                }
+            }
+        }
+
+        private byte[] CheckHandshakeAndRespond(byte[] bData)
+        {
+            // Parsing Request
+            System.Text.Encoding enc = System.Text.Encoding.UTF8;
+            string s = enc.GetString(bData);
+
+            if (new System.Text.RegularExpressions.Regex("^GET").IsMatch(s))
+			{
+				byte[] response = System.Text.Encoding.UTF8.GetBytes(
+					"HTTP/1.1 101 Switching Protocols" + System.Environment.NewLine
+					+ "Connection: Upgrade" + System.Environment.NewLine
+					+ "Upgrade: websocket" + System.Environment.NewLine
+					+ "Sec-WebSocket-Accept: " + System.Convert.ToBase64String(
+                        System.Security.Cryptography.SHA1.Create().ComputeHash(
+                            System.Text.Encoding.UTF8.GetBytes(
+                                new System.Text.RegularExpressions.Regex("Sec-WebSocket-Key: (.*)").Match(s).Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
+                            )
+                        )
+                    ) + System.Environment.NewLine
+					+ System.Environment.NewLine);
+
+                return response;
+            }
+
+            return null;
+        }
+
+        private byte DecodeType(byte[] buffer)
+        {
+            if (buffer == null)
+            {
+                return 0xFF;
+            }
+
+            // OPCODE are 4 bits
+            byte OPCODE = (byte)(buffer[0] & 0xF);
+
+            return OPCODE;
+        }
+        // Receives array of bytes and returns back a string with decoded data.
+        // Returns null if null ptr or insuflielt length
+        private string DecodeMessage(byte[] buffer)
+        {
+            string message = null;
+            if (buffer == null || buffer.Length < 6)
+            {
+                return null;
+            }
+            byte FIN    = buffer[0];
+            byte MASK   = buffer[1];
+
+            // Get Payload Len
+            int PayLen          = MASK & WS_PAYLOAD_LENGTH_63;
+            int BeginDataIndex  = 0;
+
+            if (PayLen <= 125)
+            {
+                BeginDataIndex = 2;
+            }
+            else if (PayLen == WS_PAYLOAD_LENGTH_16)
+            {
+                PayLen = (buffer[2] << 8) | buffer[3];
+                BeginDataIndex = 4;
+            }
+            else
+            {
+                BeginDataIndex = 8;
+            }
+
+            // Get Mask Key
+            if (BeginDataIndex + 4 > buffer.Length)
+            {
+                return null;
+            }
+            byte[] mask = new byte[4];
+            System.Array.Copy(buffer, BeginDataIndex, mask, 0, 4);
+            // Decode payload
+            int index;
+
+            int maskIndex = BeginDataIndex + 4;
+            if (maskIndex + PayLen > buffer.Length)
+            {
+                return null;
+            }
+
+            byte[] decoded = new byte[PayLen];
+
+            for (index = 0; index < PayLen; index++)
+            {
+                decoded[index] = (byte)(buffer[(index+maskIndex)] ^ mask[index % 4]);
+            }
+            
+            message = Encoding.UTF8.GetString(decoded);
+
+            return message;
+        }
+    }
+
+
+    public class WebSockEventArgs : EventArgs
+    {
+        public string   StringData   { get; private set; }
+        public byte[]   BinaryData   { get; private set; }
+        public bool     isBinary     { get; private set; }
+        public byte     OpCode       { get; private set; }
+
+        public WebSockEventArgs(byte opcode, string data)
+        {
+            OpCode      = opcode;
+            isBinary    = false;
+            StringData  = data;
+        }
+        public WebSockEventArgs(byte opcode, byte[] data)
+        {
+            OpCode      = opcode;
+            isBinary    = true;
+            BinaryData  = data;
+        }
+
+    }
+}
