@@ -17,8 +17,8 @@ namespace WsSharpServer
             Port        = endP.Port;
         }
 
-        IPEndPoint  EndPoint    { get; set; }
-        string      Address     { get; set; }
-        int         Port        { get; set; }
+        public IPEndPoint  EndPoint    { get; private set; }
+        public string      Address     { get; private set; }
+        public int         Port        { get; private set; }
     }
 }

@@ -230,8 +230,13 @@ namespace WsSharpServer
             TcpClient client    = server.AcceptTcpClient();
             stream              = client.GetStream();
 
-            while (true)
+            while (isAlive)
             {   
+                if (SendPing)
+                {
+                    SendPing = false;
+                    SendData(BuildPing());
+                }
                 if (stream.DataAvailable)
                 {
                     // Read data
@@ -400,7 +405,9 @@ namespace WsSharpServer
             }
             else
             {
-                BeginDataIndex = 8;
+                PayLen = (int)(((long)buffer[2] << 56) | ((long)buffer[3] << 48) | ((long)buffer[4] << 40) | ((long)buffer[5] << 32)
+                             | ((long)buffer[6] << 24) | ((long)buffer[7] << 16) | ((long)buffer[8] << 8) | buffer[9]);
+                BeginDataIndex = 10;
             }
 
             // Get Mask Key
