@@ -9,7 +9,10 @@ mkdir -p stubs/M8Prt/bin
 gcc -shared -fPIC -O2 -Wall -o stubs/M8Prt/bin/M8Prt.dll stubs/M8Prt/M8Prt.c || exit 1
 dotnet build TRS5000EvoM8.slnx -c Release -nologo -v q || exit 1
 dotnet test tests/UnitTests/UnitTests.csproj -c Release --no-build 2>&1 | tee "$log/xunit.txt"
-passed=$(grep -oP 'Passed:\s+\K\d+' "$log/xunit.txt" | head -1)
-failed=$(grep -oP 'Failed:\s+\K\d+' "$log/xunit.txt" | head -1)
-echo "${passed:-0} passed, ${failed:-1} failed"
-[ "${failed:-1}" = 0 ]
+runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/nunit.consolerunner/*/tools | tail -1)
+timeout 600 xvfb-run -a mono "$runner/nunit3-console.exe" tests/MellaNexTests/bin/Release/net48/MellaNexTests.dll \
+  --inprocess --result="$log/nunit.xml" 2>&1 | tee "$log/nunit.txt"
+passed=$(( $(grep -m1 -oP 'Passed:\s+\K\d+' "$log/xunit.txt" || echo 0) + $(grep -oP 'Test Count: \d+, Passed: \K\d+' "$log/nunit.txt" || echo 0) ))
+failed=$(( $(grep -m1 -oP 'Failed:\s+\K\d+' "$log/xunit.txt" || echo 1) + $(grep -oP 'Test Count: \d+, Passed: \d+, Failed: \K\d+' "$log/nunit.txt" || echo 1) ))
+echo "$passed passed, $failed failed"
+[ "$failed" = 0 ]
