@@ -99,7 +99,7 @@ namespace WsSharpServer
 
         public void SendData(byte[] dataToSend)
         {
-            if (dataToSend != null && dataToSend.Length > 0)
+            if (stream != null && dataToSend != null && dataToSend.Length > 0)
             {
                 stream.Write(dataToSend, 0, dataToSend.Length);
             }
@@ -114,14 +114,15 @@ namespace WsSharpServer
             byte PayLen;
             if (bMask == true)
             {
-                response = new byte[bData.Length + 1 + 1 + 4];
+                response = new byte[bData.Length + 1 + 1 + ExtendedLengthSize(bData.Length) + 4];
                 RandomNumberGenerator randomeSeed = RandomNumberGenerator.Create();
                 randomeSeed.GetBytes(mask);
-                PayLen = (byte)(WS_MASK | bData.Length);
+                PayLen = (byte)(WS_MASK | LengthCode(bData.Length));
                 int index = 0;
 
                 response[index++] = FIN;
                 response[index++] = PayLen;
+                index = PutExtendedLength(response, index, bData.Length);
                 for (int m = 0; m < 4; m++)
                 {
                     response[index++] = mask[m];
@@ -133,12 +134,13 @@ namespace WsSharpServer
             }
             else
             {
-                response = new byte[bData.Length + 1 + 1];
-                PayLen = (byte)(bData.Length);
+                response = new byte[bData.Length + 1 + 1 + ExtendedLengthSize(bData.Length)];
+                PayLen = (byte)(LengthCode(bData.Length));
                 int index = 0;
 
                 response[index++] = FIN;
                 response[index++] = PayLen;
+                index = PutExtendedLength(response, index, bData.Length);
                 for (int j = 0; j < bData.Length; j++)
                 {
                     response[index++] = bData[j];
@@ -157,14 +159,15 @@ namespace WsSharpServer
             byte PayLen;
             if (bMask == true)
             {
-                response = new byte[bData.Length + 1 + 1 + 4];
+                response = new byte[bData.Length + 1 + 1 + ExtendedLengthSize(bData.Length) + 4];
                 RandomNumberGenerator randomeSeed = RandomNumberGenerator.Create();
                 randomeSeed.GetBytes(mask);
-                PayLen = (byte)(WS_MASK | bData.Length);
+                PayLen = (byte)(WS_MASK | LengthCode(bData.Length));
                 int index = 0;
 
                 response[index++] = FIN;
                 response[index++] = PayLen;
+                index = PutExtendedLength(response, index, bData.Length);
                 for (int m = 0; m < 4; m++)
                 {
                     response[index++] = mask[m];
@@ -176,12 +179,13 @@ namespace WsSharpServer
             }
             else
             {
-                response = new byte[bData.Length + 1 + 1];
-                PayLen = (byte)(bData.Length);
+                response = new byte[bData.Length + 1 + 1 + ExtendedLengthSize(bData.Length)];
+                PayLen = (byte)(LengthCode(bData.Length));
                 int index = 0;
 
                 response[index++] = FIN;
                 response[index++] = PayLen;
+                index = PutExtendedLength(response, index, bData.Length);
                 for (int j = 0; j < bData.Length; j++)
                 {
                     response[index++] = bData[j];
@@ -189,6 +193,26 @@ namespace WsSharpServer
             }
 
             return response;
+        }
+
+        // Bytes of the extended payload length: none up to 125, 2 up to 65535, else 8
+        private static int ExtendedLengthSize(int length)
+        {
+            return length > 0xFFFF ? 8 : length > 125 ? 2 : 0;
+        }
+        // 7-bit payload length field: the length, or the code of the extended length that follows
+        private static int LengthCode(int length)
+        {
+            return length > 0xFFFF ? WS_PAYLOAD_LENGTH_63 : length > 125 ? WS_PAYLOAD_LENGTH_16 : length;
+        }
+        // Writes the extended payload length (big-endian) at index; returns the index after it
+        private static int PutExtendedLength(byte[] response, int index, int length)
+        {
+            for (int b = ExtendedLengthSize(length) - 1; b >= 0; b--)
+            {
+                response[index++] = (byte)((long)length >> (8 * b));
+            }
+            return index;
         }
 
         public byte[] BuildPing()
@@ -227,8 +251,17 @@ namespace WsSharpServer
         //// Client Thread ////
         private void ClientTh()
         {
-            TcpClient client    = server.AcceptTcpClient();
+            TcpClient client;
+            try
+            {
+                client          = server.AcceptTcpClient();
+            }
+            catch (SocketException)
+            {   // the listener was stopped before a client connected
+                return;
+            }
             stream              = client.GetStream();
+            List<byte> received = new List<byte>();
 
             while (isAlive)
             {   
@@ -237,20 +270,35 @@ namespace WsSharpServer
                     SendPing = false;
                     SendData(BuildPing());
                 }
-                if (stream.DataAvailable)
+                if (client.Client.Poll(0, SelectMode.SelectRead))
                 {
-                    // Read data
-                    byte[] bytes = new byte[client.Available];
-                    stream.Read(bytes, 0, bytes.Length);
+                    // Read data; readable with nothing to read means the peer has gone without a close frame
+                    byte[] chunk = new byte[client.Available];
+                    int read = chunk.Length > 0 ? stream.Read(chunk, 0, chunk.Length) : 0;
+                    if (read == 0)
+                    {
+                        if (OnHostDisconnected != null)
+                        {
+                            OnHostDisconnected(this, new ConnectEventArgs((client.Client.RemoteEndPoint as IPEndPoint)));
+                        }
+                        this.Stop();
+                        break;
+                    }
+                    received.AddRange(new ArraySegment<byte>(chunk, 0, read));
+                }
+                // Handle one whole handshake or frame at a time
+                byte[] bytes = TakeMessage(received);
+                if (bytes != null)
+                {
                     string s = Encoding.UTF8.GetString(bytes);
                     
                     // Is Handshake?
                     if (new Regex("^GET").IsMatch(s))
                     {
                         byte[] response = Encoding.UTF8.GetBytes(
-                            "HTTP/1.1 101 Switching Protocols"           + Environment.NewLine
-                            + "Connection: Upgrade"                      + Environment.NewLine
-                            + "Upgrade: websocket"                       + Environment.NewLine
+                            "HTTP/1.1 101 Switching Protocols"           + "\r\n"
+                            + "Connection: Upgrade"                      + "\r\n"
+                            + "Upgrade: websocket"                       + "\r\n"
                             + "Sec-WebSocket-Accept: " 
                             + Convert.ToBase64String(
                                     SHA1.Create().ComputeHash(
@@ -259,7 +307,7 @@ namespace WsSharpServer
                                             .Match(s).Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
                                             )
                                         )
-                                    )                                    + Environment.NewLine + Environment.NewLine);
+                                    )                                    + "\r\n" + "\r\n");
 
                         stream.Write(response, 0, response.Length);
 
@@ -337,6 +385,39 @@ namespace WsSharpServer
                     }
                 }
             }
+            client.Close();
+        }
+
+        // Takes the first whole handshake or frame out of the received bytes; null until all of it has arrived
+        private static byte[] TakeMessage(List<byte> received)
+        {
+            long length = -1;
+            if (received.Count > 0 && received[0] == 'G')
+            {   // the handshake (GET ...) ends with an empty line
+                int end = Encoding.ASCII.GetString(received.ToArray()).IndexOf("\r\n\r\n");
+                length = end < 0 ? -1 : end + 4;
+            }
+            else if (received.Count >= 2)
+            {
+                int code = received[1] & WS_PAYLOAD_LENGTH_63;
+                int extended = code == WS_PAYLOAD_LENGTH_63 ? 8 : code == WS_PAYLOAD_LENGTH_16 ? 2 : 0;
+                if (received.Count >= 2 + extended)
+                {
+                    length = extended == 0 ? code : 0;
+                    for (int b = 0; b < extended; b++)
+                    {
+                        length = (length << 8) | received[2 + b];
+                    }
+                    length += 2 + extended + ((received[1] & WS_MASK) != 0 ? 4 : 0);
+                }
+            }
+            if (length < 0 || received.Count < length)
+            {
+                return null;
+            }
+            byte[] message = received.GetRange(0, (int)length).ToArray();
+            received.RemoveRange(0, (int)length);
+            return message;
         }
 
         private byte[] CheckHandshakeAndRespond(byte[] bData)
@@ -348,17 +429,17 @@ namespace WsSharpServer
             if (new System.Text.RegularExpressions.Regex("^GET").IsMatch(s))
 			{
 				byte[] response = System.Text.Encoding.UTF8.GetBytes(
-					"HTTP/1.1 101 Switching Protocols" + System.Environment.NewLine
-					+ "Connection: Upgrade" + System.Environment.NewLine
-					+ "Upgrade: websocket" + System.Environment.NewLine
+					"HTTP/1.1 101 Switching Protocols" + "\r\n"
+					+ "Connection: Upgrade" + "\r\n"
+					+ "Upgrade: websocket" + "\r\n"
 					+ "Sec-WebSocket-Accept: " + System.Convert.ToBase64String(
                         System.Security.Cryptography.SHA1.Create().ComputeHash(
                             System.Text.Encoding.UTF8.GetBytes(
                                 new System.Text.RegularExpressions.Regex("Sec-WebSocket-Key: (.*)").Match(s).Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
                             )
                         )
-                    ) + System.Environment.NewLine
-					+ System.Environment.NewLine);
+                    ) + "\r\n"
+					+ "\r\n");
 
                 return response;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -89,9 +90,16 @@ public class WebSockServerTests
 
         client.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
         Assert.Equal("data 1 hello", f.Next());
-        var buf = new byte[64];
+        var buf = new byte[70000];
         var r = client.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).Result;
         Assert.Equal("echo hello", Encoding.UTF8.GetString(buf, 0, r.Count));
+        // replies past 125 bytes carry the 16-bit extended length
+        string longText = new string('t', 300);
+        client.SendAsync(Encoding.UTF8.GetBytes(longText), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+        Assert.Equal("data 1 " + longText, f.Next());
+        r = client.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).Result;
+        Assert.True(r.EndOfMessage);
+        Assert.Equal("echo " + longText, Encoding.UTF8.GetString(buf, 0, r.Count));
 
         client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(5000);
         Assert.Equal("disconnected 127.0.0.1", f.Next());
@@ -105,7 +113,8 @@ public class WebSockServerTests
         using var f = new Fixture();
         using var s = RawHandshake(f, out string reply);
         Assert.StartsWith("HTTP/1.1 101 Switching Protocols", reply);
-        Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", reply);
+        Assert.Contains("Switching Protocols\r\nConnection: Upgrade\r\nUpgrade: websocket\r\n"
+            + "Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n\r\n", reply);
     }
 
     [Fact]
@@ -125,6 +134,20 @@ public class WebSockServerTests
     }
 
     [Fact]
+    public void BuiltFramesCarryTheExtendedLength()
+    {
+        using var server = new WebSockServer("127.0.0.1", FreePort());
+        byte[] data = new byte[70000];
+        byte[] frame = server.BuildResponse(data, false);
+        Assert.Equal(new byte[] { 0x82, 0x7F, 0, 0, 0, 0, 0, 1, 0x11, 0x70 }, frame[..10]);
+        Assert.Equal(10 + data.Length, frame.Length);
+        frame = server.BuildResponse(new string('a', 300), true);
+        Assert.Equal(new byte[] { 0x81, 0xFE, 0x01, 0x2C }, frame[..4]);
+        Assert.Equal(8 + 300, frame.Length);
+        Assert.Equal((byte)('a' ^ frame[4]), frame[8]);
+    }
+
+    [Fact]
     public void BinaryShortAndControlFramesAreReported()
     {
         using var f = new Fixture();
@@ -133,14 +156,19 @@ public class WebSockServerTests
         byte[] frame = MaskedFrame(2, new byte[] { 1, 2, 3 }, 0);
         s.Write(frame, 0, frame.Length);
         Assert.Equal("exception Binary Data not implemented yet", f.Next());
-        frame = new byte[] { 0x81, 0x85, 1, 2 };   // text frame cut short
+        frame = new byte[] { 0x81, 0x01, (byte)'a' };   // text frame without a mask
         s.Write(frame, 0, frame.Length);
         Assert.Equal("exception Invalid Data", f.Next());
-        frame = MaskedFrame(9, new byte[0], 0);
+        // a frame split across two writes is decoded once whole
+        frame = MaskedFrame(1, Encoding.ASCII.GetBytes("split"), 0);
+        s.Write(frame, 0, 4);
+        Thread.Sleep(300);
+        s.Write(frame, 4, frame.Length - 4);
+        Assert.Equal("data 1 split", f.Next());
+        // two frames in one write are both handled
+        frame = MaskedFrame(9, new byte[0], 0).Concat(MaskedFrame(10, new byte[0], 0)).ToArray();
         s.Write(frame, 0, frame.Length);
         Assert.Equal("data 9 ", f.Next());
-        frame = MaskedFrame(10, new byte[0], 0);
-        s.Write(frame, 0, frame.Length);
         Assert.Equal("data 10 ", f.Next());
     }
 
@@ -155,10 +183,31 @@ public class WebSockServerTests
         Assert.Equal(2, s.Read(buf, 0, 2));
         Assert.Equal(new byte[] { 0x89, 0x00 }, buf);
 
+        // Stop ends the client thread, which closes the connection
         f.Server.Stop();
-        Thread.Sleep(300);
+        while (s.Read(buf, 0, 2) > 0) { }
         byte[] frame = MaskedFrame(1, Encoding.ASCII.GetBytes("late"), 0);
         s.Write(frame, 0, frame.Length);
         Assert.False(f.Events.TryTake(out _, 1000));
+    }
+
+    [Fact]
+    public void DisposingBeforeAnyClientConnectsEndsQuietly()
+    {
+        var f = new Fixture();
+        f.Dispose();
+        Thread.Sleep(500);   // an exception on the client thread would end the test run here
+    }
+
+    [Fact]
+    public void PeerDroppingWithoutCloseFrameEndsTheServer()
+    {
+        using var f = new Fixture();
+        var s = RawHandshake(f, out _);
+        f.Next();
+        s.Socket.Close();
+        Assert.Equal("disconnected 127.0.0.1", f.Next());
+        SpinWait.SpinUntil(() => !f.Server.isAlive, 5000);
+        Assert.False(f.Server.isAlive);
     }
 }
