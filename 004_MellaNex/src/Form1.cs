@@ -187,7 +187,8 @@ namespace MellaNex
         /// Called from cmdProg_Click, which has already disabled cmdProg. The file size decides the
         /// model check: 2042044 bytes for LS8, 1020316 for LS7, and any other size is rejected. Any
         /// exception, such as a missing file, an overflowing hex digit or an array overrun, ends in
-        /// the catch, which clears the file box and closes the stream.
+        /// the catch, which shows the error, clears the file box, enables Program again and closes
+        /// the stream.
         /// </summary>
         private void OpenLogFile()
         {
@@ -196,7 +197,7 @@ namespace MellaNex
                 // Drops a stream left from an earlier run before opening a new one.
                 CloseLogFile();
 
-                mLogFileStream = new FileStream(mLogFileName, FileMode.Open);
+                mLogFileStream = new FileStream(mLogFileName, FileMode.Open, FileAccess.Read);
                             
 
           
@@ -415,10 +416,12 @@ namespace MellaNex
                 // prog_data, and closing an already closed FileStream has no effect.
                 mLogFileStream.Close();
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Can not read the firmware file\r\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 txtLogFile.Text = string.Empty;
-                // cmdProg keeps the state it had; after cmdProg_Click that state is disabled.
+                // Enables Program again so the user can choose another file and retry.
+                cmdProg.Enabled = true;
                 CloseLogFile();
             }
         }
@@ -610,6 +613,7 @@ namespace MellaNex
         /// </summary>
         private void cmdErase_Click(object sender, EventArgs e)
         {
+            if (dev == null) { dev = new AvrUsbDevice.ATMega16(vid, pid); }
             dev.USBASP_FUNC_SETISPSCK_CMD = 0;   //0:375KHz; 1:CAN not use; 2:32.768K; 3:16.384K; 4:4.096; 5:2.048K; 6:1.024K; 7:512Hz; 8:128Hz; 9:32.768K
             dev.USBASP_FUNC_CONNECT_CMD = 0;
             dev.ERASE_FLASH_CMD = 0;
@@ -856,12 +860,12 @@ namespace MellaNex
         }
 
         /// <summary>
-        /// Runs on the UI thread after DoWork returns: it shows ProgStatus, re-enables Program and
-        /// stops the seconds counter.
+        /// Runs on the UI thread after DoWork returns: it shows ProgStatus, or the worker's error
+        /// when DoWork threw, re-enables Program and stops the seconds counter.
         /// </summary>
         private void BackgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            txtStatus.Text = ProgStatus;     
+            txtStatus.Text = e.Error == null ? ProgStatus : "Program Fail, " + e.Error.Message;
             cmdProg.Enabled = true;
 
             tmTest.Enabled = false;//End Programming time count

@@ -157,6 +157,22 @@ public class Form1Tests
     }
 
     [Test]
+    public void UnreadableFileIsReportedAndProgramCanBeRetried()
+    {
+        Program("LS8", Path.Combine(dir, "gone.ufp"));
+        Assert.That(captions, Is.EqualTo(new[] { "Error" }));
+        Assert.That(Field<Button>("cmdProg").Enabled, Is.True);
+    }
+
+    [Test]
+    public void WorkerFailureIsShownAsFailure()
+    {
+        Environment.SetEnvironmentVariable("AVRUSB_DEVICE_IMAGE", Path.Combine(dir, "nodir", "image.bin"));
+        byte[] data = Data(960960);
+        Assert.That(Program("LS8", UfpFile(data, CrcTail(Crc(data)))), Does.StartWith("Program Fail"));
+    }
+
+    [Test]
     public void MissingDeviceIsReportedAndClosesTheForm()
     {
         Environment.SetEnvironmentVariable("AVRUSB_DEVICE_IMAGE", null);
