@@ -274,7 +274,7 @@ namespace VALVABEX.TRS5000EvoM8
             byte[] ret = new byte[len];
             byte[] result = null;
 
-            result = System.Text.Encoding.ASCII.GetBytes(str);
+            result = System.Text.Encoding.UTF8.GetBytes(str);
 
             Array.Copy(result, ret, result.Length);
 
@@ -342,14 +342,14 @@ namespace VALVABEX.TRS5000EvoM8
 
             keyData.Data = data.Chip_Data;
             keyData.Status = data.Status;
-            keyData.FirstName = System.Text.Encoding.Default.GetString(data.Name, 0, Helper.strLen(data.Name));
-            keyData.LastName = System.Text.Encoding.Default.GetString(data.Surname, 0, Helper.strLen(data.Surname));
-            keyData.Address = System.Text.Encoding.Default.GetString(data.Address, 0, Helper.strLen(data.Address));
-            keyData.CarsMaker = System.Text.Encoding.Default.GetString(data.CarMaker, 0, Helper.strLen(data.CarMaker));
-            keyData.CarModel = System.Text.Encoding.Default.GetString(data.CarModel, 0, Helper.strLen(data.CarModel));
-            keyData.MechanicalCode = System.Text.Encoding.Default.GetString(data.MechanicalCode, 0, Helper.strLen(data.MechanicalCode));
-            keyData.Email = System.Text.Encoding.Default.GetString(data.Email, 0, Helper.strLen(data.Email));
-            keyData.PhoneNumber = System.Text.Encoding.Default.GetString(data.Phone, 0, Helper.strLen(data.Phone));
+            keyData.FirstName = System.Text.Encoding.UTF8.GetString(data.Name, 0, Helper.strLen(data.Name));
+            keyData.LastName = System.Text.Encoding.UTF8.GetString(data.Surname, 0, Helper.strLen(data.Surname));
+            keyData.Address = System.Text.Encoding.UTF8.GetString(data.Address, 0, Helper.strLen(data.Address));
+            keyData.CarsMaker = System.Text.Encoding.UTF8.GetString(data.CarMaker, 0, Helper.strLen(data.CarMaker));
+            keyData.CarModel = System.Text.Encoding.UTF8.GetString(data.CarModel, 0, Helper.strLen(data.CarModel));
+            keyData.MechanicalCode = System.Text.Encoding.UTF8.GetString(data.MechanicalCode, 0, Helper.strLen(data.MechanicalCode));
+            keyData.Email = System.Text.Encoding.UTF8.GetString(data.Email, 0, Helper.strLen(data.Email));
+            keyData.PhoneNumber = System.Text.Encoding.UTF8.GetString(data.Phone, 0, Helper.strLen(data.Phone));
             if (data.Email_Use == 1)
                 keyData.NotifyViaEmail = true;
             else

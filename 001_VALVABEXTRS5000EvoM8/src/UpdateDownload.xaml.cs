@@ -110,6 +110,7 @@ namespace VALVABEX.TRS5000EvoM8
 
             if (!IsInFilesFolder(checkUpdate.FilesPath, FileDest))
             {
+                Client.Dispose();
                 DwDescription.RemoveAt(0);
                 NumFileDw++;
                 DownloadFile(true);
@@ -130,6 +131,15 @@ namespace VALVABEX.TRS5000EvoM8
         }
         void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
+            if (e.Error != null || e.Cancelled)
+            {
+                lblProgressDescript.Text = this.Resources["strDwFailed"].ToString() + DwDescription[0];
+                MessageBox.Show(lblProgressDescript.Text + (e.Error != null ? "\r\n" + e.Error.Message : ""), "",
+                                MessageBoxButton.OK, MessageBoxImage.Error);
+                isDW = false;
+                return;
+            }
             DownloadFile(true);
             DwDescription.RemoveAt(0);
 

@@ -48,6 +48,7 @@ namespace VALVABEX.TRS5000EvoM8
 
         private void DelayTimer_Tick(object sender, EventArgs e)
         {
+            DelayTimer.Stop();
             this.Close();
         }
 

@@ -81,6 +81,17 @@ public class M8PrtTests
     }
 
     [Fact]
+    public void AccentedTextSurvivesPayloadRoundTrip()
+    {
+        var key = new KeyData { Data = new byte[255], FirstName = "Niccolò", LastName = "Müller", Address = "Café Señor", CarsMaker = "",
+            CarModel = "", MechanicalCode = "", Email = "", PhoneNumber = "" };
+        ushort len = 0;
+        byte[] payload = M8Prt.KeyDataToPayload(key, ref len, Encoding.ASCII.GetBytes(Serial));
+        KeyData back = M8Prt.PayloadToKeyData(ref payload, len);
+        Assert.Equal(("Niccolò", "Müller", "Café Señor"), (back.FirstName, back.LastName, back.Address));
+    }
+
+    [Fact]
     public void KeyListIsReadAsBigEndianIds()
     {
         byte[] payload = { 0, 0, 0, 0, 0, 0, 1, 2, 0x80, 0, 0, 0, 0, 0, 0, 9, 0xAA };
