@@ -29,7 +29,7 @@ namespace VALVABEX.TRS5000EvoM8
             else
             {
                 this.lblSerialNum.Visibility = Visibility.Collapsed;
-            };
+            }
 
 
             if ((FWVers != null) && (FWVers.Length > 0))

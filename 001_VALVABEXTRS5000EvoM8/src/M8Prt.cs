@@ -117,7 +117,7 @@ namespace VALVABEX.TRS5000EvoM8
         {
             public UInt64 IDUserKey;
             public UInt32 Status;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SERIAL_LEN)]
             public Byte[] SerialNumber;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 255)]
             public Byte[] Chip_Data;
@@ -199,7 +199,6 @@ namespace VALVABEX.TRS5000EvoM8
         public static byte[] BuildConnectionRequest(ref int DataLen, string Username, string Password, string SerialNum)
         {
             byte[] TXBuffer = new byte[MAX_BUFFER_SIZE];
-            int pLen = 0;
             byte[] Pwd = new byte[MAX_BUFFER_SIZE];
             int i = 0;
 
@@ -218,8 +217,7 @@ namespace VALVABEX.TRS5000EvoM8
             for (i = 0; i < SERIAL_LEN; i++)
                 data.Address[i] = tmpbuff[i];
 
-            pLen = 128;
-            pLen = M8Prt.BuildM8Data(ref TXBuffer[0], M8_PORT_REQUEST, ref data.Address[0], 0, ref Pwd[0], 0, (ushort)pLen, 0, ref Token[0], 0);
+            int pLen = M8Prt.BuildM8Data(ref TXBuffer[0], M8_PORT_REQUEST, ref data.Address[0], 0, ref Pwd[0], 0, 128, 0, ref Token[0], 0);
             if (pLen <= 0)
                 return null;
             DataLen = pLen;
@@ -248,19 +246,17 @@ namespace VALVABEX.TRS5000EvoM8
             Port = Port << 8;
             Port |= data.Payload[j++];
 
-            tmp = (long)data.Payload[j++];
+            tmp = data.Payload[j++];
             tmpaddress = tmp << 24;
 
-            tmp = (long)data.Payload[j++];
+            tmp = data.Payload[j++];
             tmpaddress |= tmp << 16;
 
-            tmp = (long)data.Payload[j++];
+            tmp = data.Payload[j++];
             tmpaddress |= tmp << 8;
 
             tmpaddress |= data.Payload[j++];
-            long t1; 
-            t1 = 0x00000000ffffffff & (long)IPAddress.NetworkToHostOrder((int)tmpaddress);
-            IPAddress address = new IPAddress(t1);
+            IPAddress address = new IPAddress(0x00000000ffffffff & IPAddress.NetworkToHostOrder((int)tmpaddress));
             Address = address.ToString();
             for (int i = 0; i < SERIAL_LEN; i++)
             {
@@ -272,9 +268,7 @@ namespace VALVABEX.TRS5000EvoM8
         public static byte[] StringGetBytes(String str, int len)
         {
             byte[] ret = new byte[len];
-            byte[] result = null;
-
-            result = System.Text.Encoding.UTF8.GetBytes(str);
+            byte[] result = System.Text.Encoding.UTF8.GetBytes(str);
 
             Array.Copy(result, ret, result.Length);
 
@@ -367,32 +361,32 @@ namespace VALVABEX.TRS5000EvoM8
         public static List<UInt64> GetKeyListFromPayload(byte[] Payload, ushort Payload_Length)
         {
             List<UInt64> keyIDList = new List<UInt64>();
-            int nKey = Math.Min((int)Payload_Length, Payload.Length) / 8;
+            int nKey = Math.Min(Payload_Length, Payload.Length) / 8;
             UInt64 id = 0;
             UInt64 tmp = 0;
             int j = 0;
 
             for (int i = 0; i < nKey; i++)
             {
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id = tmp << 56;
 
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id |= tmp << 48;
 
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id |= tmp << 40;
 
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id |= tmp << 32;
 
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id |= tmp << 24;
 
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id |= tmp << 16;
 
-                tmp = (UInt64)Payload[j++];
+                tmp = Payload[j++];
                 id |= tmp << 8;
 
                 id |= Payload[j++];
@@ -473,44 +467,44 @@ namespace VALVABEX.TRS5000EvoM8
             if (Payload == null || Payload_Length < recordLen || Payload.Length < recordLen)
                 return;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 56;
             data.IDUserKey = tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 48;
             data.IDUserKey |= tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 40;
             data.IDUserKey |= tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 32;
             data.IDUserKey |= tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 24;
             data.IDUserKey |= tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 16;
             data.IDUserKey |= tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 8;
             data.IDUserKey |= tmp;
             data.IDUserKey |= (UInt64)(Payload[j++] & 0xff);
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 24;
             data.Status = (UInt32)tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 16;
             data.Status |= (UInt32)tmp;
 
-            tmp = (UInt64)Payload[j++];
+            tmp = Payload[j++];
             tmp <<= 8;
             data.Status |= (UInt32)tmp;
             data.Status |= (UInt32)(Payload[j++] & 0xff);
@@ -548,15 +542,15 @@ namespace VALVABEX.TRS5000EvoM8
             data.Sms_Use = Payload[j++];
             data.Email_Use = Payload[j++];
 
-            tmp = (uint)Payload[j++];
+            tmp = Payload[j++];
             data.KeyType = (UInt16)(tmp << 8);
             data.KeyType |= Payload[j++];
 
-            tmp = (uint)Payload[j++];
+            tmp = Payload[j++];
             data.KeyPos = (UInt32)(tmp << 24);
-            tmp = (uint)Payload[j++];
+            tmp = Payload[j++];
             data.KeyPos |= (UInt32)(tmp << 16);
-            tmp = (uint)Payload[j++];
+            tmp = Payload[j++];
             data.KeyPos |= (UInt32)(tmp << 8);
             data.KeyPos |= Payload[j++];
         }

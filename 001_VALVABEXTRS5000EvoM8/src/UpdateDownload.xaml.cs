@@ -90,7 +90,7 @@ namespace VALVABEX.TRS5000EvoM8
                     return;
                 }
 
-                lblProgressDescript.Text = string.Format(this.Resources["strDwCompleted"].ToString());
+                lblProgressDescript.Text = this.Resources["strDwCompleted"].ToString();
                 return;
             }
 
