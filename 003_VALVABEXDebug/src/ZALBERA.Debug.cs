@@ -63,12 +63,12 @@ namespace VALVABEX.Debug {
 		}
 		
 		public static void WriteLine(string text) {
-			Print("{0}", (text + Environment.NewLine));
+			Print("{0}", text + Environment.NewLine);
 		}
 		
 		public static void Print(string format, params object[] obj) {
 			string message = string.Format(format, obj);
-			if ((TraceFileEnabled && (TraceFile != null))) {
+			if (TraceFileEnabled && TraceFile != null) {
 				try {
 					TraceFile.Write(message);
 					TraceFile.Flush();
@@ -77,7 +77,7 @@ namespace VALVABEX.Debug {
 					TraceFile = null;
 				}
 			}
-			if ((OutputTextBox && (TraceTextBox != null))) {
+			if (OutputTextBox && TraceTextBox != null) {
 				try {
 					Application.Current.Dispatcher.Invoke(new Action(delegate {
 						TraceTextBox.AddText(message);
