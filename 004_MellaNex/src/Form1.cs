@@ -20,9 +20,9 @@ namespace MellaNex
     {
         private bool ledOn;
         /// <summary>
-        /// Created anew on each Program click in cmdProg_Click; the LED, connect and erase handlers
-        /// dereference it, so they throw NullReferenceException until Program has been clicked
-        /// once.
+        /// Created anew on each Program click in cmdProg_Click, or by Erase when it is still null;
+        /// the LED and connect handlers dereference it, so they throw NullReferenceException until
+        /// Program has been clicked once.
         /// </summary>
         private AvrUsbDevice.ATMega16 dev;
         /// <summary>
@@ -221,8 +221,6 @@ namespace MellaNex
                 {
                     if (content.Length == 2042044)
                     {
-                        string str = System.Text.Encoding.ASCII.GetString(content);
-
                         int buf_count = 0;
                         CRC = 0;
                         // Each two-byte pair is one byte written as hex text, except a pair
@@ -283,8 +281,6 @@ namespace MellaNex
                         // value.
                         if ((prog_data[960961] != Convert.ToByte(CRC & 0xff)) || (prog_data[960960] != Convert.ToByte((CRC >> 8) & 0xff)))
                         {
-                            string strDebug;
-                            strDebug = String.Format("{0:X}", CRC);
                             MessageBox.Show("!!!File is corrupted!!!\r\nIncorrect CRC\r\n ", "Incorrect CRC", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             cmdProg.Enabled = false; //program dose not allow.
                             mLogFileStream.Close();
@@ -329,8 +325,6 @@ namespace MellaNex
                     // the value the device reports.
                     if (content.Length == 1020316)
                     {
-                        string str = System.Text.Encoding.ASCII.GetString(content);
-
                         int buf_count = 0;
                         CRC = 0;
                         for (int data_count = 0; data_count < content.Length; data_count += 2)
@@ -471,8 +465,7 @@ namespace MellaNex
             {
                 l_byte = (byte)(l_byte - 0x30);
             }
-            byte data = Convert.ToByte(m_byte * 0x10 + l_byte);
-            return data;
+            return Convert.ToByte(m_byte * 0x10 + l_byte);
         }
 
         /// <summary>
@@ -570,7 +563,7 @@ namespace MellaNex
                
                 if (dev.IsOpen() == false)//device status check
                 {
-                    MessageBox.Show(String.Format("Can not find the device"), "Device Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show("Can not find the device", "Device Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     // Closes this form when IsOpen reports false.
                     Close();
                 }
@@ -733,7 +726,7 @@ namespace MellaNex
                 if (flag == 0)
                 {
                     ProgStatus = "Program Successful, Programming time = " + Convert.ToString(TestTime) + " sec.";
-                    MessageBox.Show(String.Format("LS8\r\nProgram Successful !!"), "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show("LS8\r\nProgram Successful !!", "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     // Sets the bar back to 0; the erasing text this shows is then replaced by
                     // ProgStatus in RunWorkerCompleted.
                     BackgroundWorker1.ReportProgress(0);
@@ -741,7 +734,7 @@ namespace MellaNex
                 else
                 {
                     ProgStatus = "Program Fail, Programming time = " + Convert.ToString(TestTime) + " sec.";
-                    MessageBox.Show(String.Format("LS8\r\nProgram Fail !!"), "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show("LS8\r\nProgram Fail !!", "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     BackgroundWorker1.ReportProgress(0);
                 }
             }
@@ -828,13 +821,13 @@ namespace MellaNex
                 if (flag == 0)
                 {
                     ProgStatus = "Program Successful, Programming time = " + Convert.ToString(TestTime) + " sec.";
-                    MessageBox.Show(String.Format("LS7 - TX4 TECH\r\nProgram Successful!!"), "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show("LS7 - TX4 TECH\r\nProgram Successful!!", "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     BackgroundWorker1.ReportProgress(0);
                 }
                 else
                 {
                     ProgStatus = "Program Fail, Programming time = " + Convert.ToString(TestTime) + " sec.";
-                    MessageBox.Show(String.Format("LS7 - TX4 TECH\r\nProgram Fail !!"), "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show("LS7 - TX4 TECH\r\nProgram Fail !!", "Program complete", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     BackgroundWorker1.ReportProgress(0);
                 }
             }
