@@ -135,7 +135,7 @@ namespace WsSharpServer
             else
             {
                 response = new byte[bData.Length + 1 + 1 + ExtendedLengthSize(bData.Length)];
-                PayLen = (byte)(LengthCode(bData.Length));
+                PayLen = (byte)LengthCode(bData.Length);
                 int index = 0;
 
                 response[index++] = FIN;
@@ -180,7 +180,7 @@ namespace WsSharpServer
             else
             {
                 response = new byte[bData.Length + 1 + 1 + ExtendedLengthSize(bData.Length)];
-                PayLen = (byte)(LengthCode(bData.Length));
+                PayLen = (byte)LengthCode(bData.Length);
                 int index = 0;
 
                 response[index++] = FIN;
@@ -279,7 +279,7 @@ namespace WsSharpServer
                     {
                         if (OnHostDisconnected != null)
                         {
-                            OnHostDisconnected(this, new ConnectEventArgs((client.Client.RemoteEndPoint as IPEndPoint)));
+                            OnHostDisconnected(this, new ConnectEventArgs(client.Client.RemoteEndPoint as IPEndPoint));
                         }
                         this.Stop();
                         break;
@@ -314,7 +314,7 @@ namespace WsSharpServer
                         // Call On Host Connected
                         if (OnHostConnected != null)
                         {
-                            OnHostConnected(this, new ConnectEventArgs((client.Client.RemoteEndPoint as IPEndPoint)));
+                            OnHostConnected(this, new ConnectEventArgs(client.Client.RemoteEndPoint as IPEndPoint));
                         }
                     } 
                     else // Received Message
@@ -349,7 +349,7 @@ namespace WsSharpServer
                                 }
                                 break;
                             case WS_OPCODE_CLOSE    :
-                                ConnectEventArgs evt = new ConnectEventArgs((client.Client.RemoteEndPoint as IPEndPoint));
+                                ConnectEventArgs evt = new ConnectEventArgs(client.Client.RemoteEndPoint as IPEndPoint);
 
                                 // call disconnect
                                 if (OnHostDisconnected != null)
@@ -423,8 +423,7 @@ namespace WsSharpServer
         private byte[] CheckHandshakeAndRespond(byte[] bData)
         {
             // Parsing Request
-            System.Text.Encoding enc = System.Text.Encoding.UTF8;
-            string s = enc.GetString(bData);
+            string s = System.Text.Encoding.UTF8.GetString(bData);
 
             if (new System.Text.RegularExpressions.Regex("^GET").IsMatch(s))
 			{
@@ -463,7 +462,6 @@ namespace WsSharpServer
         // Returns null if null ptr or insuflielt length
         private string DecodeMessage(byte[] buffer)
         {
-            string message = null;
             if (buffer == null || buffer.Length < 6)
             {
                 return null;
@@ -514,9 +512,7 @@ namespace WsSharpServer
                 decoded[index] = (byte)(buffer[(index+maskIndex)] ^ mask[index % 4]);
             }
             
-            message = Encoding.UTF8.GetString(decoded);
-
-            return message;
+            return Encoding.UTF8.GetString(decoded);
         }
     }
 
