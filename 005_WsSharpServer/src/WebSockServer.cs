@@ -290,25 +290,10 @@ namespace WsSharpServer
                 byte[] bytes = TakeMessage(received);
                 if (bytes != null)
                 {
-                    string s = Encoding.UTF8.GetString(bytes);
-                    
                     // Is Handshake?
-                    if (new Regex("^GET").IsMatch(s))
+                    byte[] response = CheckHandshakeAndRespond(bytes);
+                    if (response != null)
                     {
-                        byte[] response = Encoding.UTF8.GetBytes(
-                            "HTTP/1.1 101 Switching Protocols"           + "\r\n"
-                            + "Connection: Upgrade"                      + "\r\n"
-                            + "Upgrade: websocket"                       + "\r\n"
-                            + "Sec-WebSocket-Accept: " 
-                            + Convert.ToBase64String(
-                                    SHA1.Create().ComputeHash(
-                                        Encoding.UTF8.GetBytes(
-                                            new Regex("Sec-WebSocket-Key: (.*)")
-                                            .Match(s).Groups[1].Value.Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
-                                            )
-                                        )
-                                    )                                    + "\r\n" + "\r\n");
-
                         stream.Write(response, 0, response.Length);
 
                         // Call On Host Connected
